@@ -2,14 +2,14 @@ using System;
 using System.Linq;
 using AlgoBase;
 using AlgoPhy;
-using AlbeRo.Logger;
+using DataIO.Logger;
 using SwdDesignStm32F0.Properties;
 
 namespace SwdDesignStm32F0
 {
     public class AlgoSwdDesignStm32F0 : IMicroBlaze
     {
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
         private static uint _mbBufferAddress = 0x00000100;
 
         private readonly VhdlMB3_V03Api _api;

@@ -18,7 +18,7 @@ namespace AlgoStm32F0
     /// Driver for one STM32F0 subfamily. The constructor fixes the part data. Init builds the
     /// memory regions and operations. ConstructOperationQueue decides the order in which they run.
     /// </summary>
-    public class AlgoStm32F0 : AlgoSwd.AlgoSwd, IDriverOperationQueue
+    public class AlgoStm32F0 : global::AlgoSwd.AlgoSwd, IDriverOperationQueue
     {
         public AlgoStm32F0()
         {
@@ -269,7 +269,7 @@ namespace AlgoStm32F0
         /// This method builds the job as an ordered queue: the ID check first, then erase, then
         /// blank check, then writes. Region index 0 is flash and index 1 is the option bytes.
         /// </summary>
-        public Queue<DriverOperation> ConstructOperationQueue(ExecutionFlowType type,
+        public virtual Queue<DriverOperation> ConstructOperationQueue(ExecutionFlowType type,
             int[] enabledRegions)
         {
             var queue = new Queue<DriverOperation>();

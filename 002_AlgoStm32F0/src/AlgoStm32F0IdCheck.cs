@@ -1,6 +1,6 @@
 using System.Threading;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using System;
 using System.Collections.ObjectModel;
 using AlgoBase;
@@ -14,7 +14,7 @@ namespace AlgoStm32F0
     public class AlgoStm32F0IdCheck : IRun
     {
         private readonly VhdlMB3_V03Api _api;
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
         private SwdStm32F0Parameters _params;
         private AlgoStm32F0Data _swdStm32F0Data;
 

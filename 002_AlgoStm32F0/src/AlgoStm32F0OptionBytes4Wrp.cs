@@ -4,11 +4,9 @@ using AlgoBase;
 using AlgoFoundation;
 using AlgoPhy;
 using AlgoSwd;
-using AlgoSwdDesignStm32F0;
 using DataIO.Logger;
 using DataIO.Viper.DriverBase.Driver;
 using DataIO.Viper.DriverInterface.Driver;
-using DataIO.Viper.DriverInterface.Driver.SpecialFeature;
 using ViperExceptions;
 
 #pragma warning disable 649

@@ -2,8 +2,6 @@ using System.ComponentModel;
 using AlgoBase;
 using AlgoFoundation;
 using AlgoSwd;
-using AlgoSwd.AlgoBasicSwd;
-using AlgoSwd.AlgoBasicSwd.Oper;
 using AlgoPhy;
 using AlgoStm32F0.AlgoStm32F0x0;
 using DataIO.Logger;

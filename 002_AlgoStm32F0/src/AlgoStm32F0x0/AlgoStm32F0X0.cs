@@ -190,17 +190,14 @@ Write protect option byte - 0x1FFF F80C
             {
                 case AlgoTypeStm32F0X0.Stm32F030:
                 case AlgoTypeStm32F0X0.Stm32F070:
-                    // The page size of 8*17 = 136 bytes is passed to both layouts alike.
                     Wrp2OptionBytes = new AlgoStm32F0OptionBytes2Wrp("Option Bytes",
-                        Stm32F0Parameters.OptionBytesStartAddress, FpgaApiMb3V03, Stm32F0Parameters, kvPairs,
-                        pageSize: 8*17);
+                        Stm32F0Parameters.OptionBytesStartAddress, FpgaApiMb3V03, Stm32F0Parameters, kvPairs);
                     MemoryRegions.Add(Wrp2OptionBytes);
                     break;
                 case AlgoTypeStm32F0X0.Stm32F030C:
                 case AlgoTypeStm32F0X0.Stm32F070B:
                     Wrp4OptionBytes = new AlgoStm32F0OptionBytes4Wrp("Option Bytes",
-                        Stm32F0Parameters.OptionBytesStartAddress, FpgaApiMb3V03, Stm32F0Parameters, kvPairs,
-                        pageSize: 8*17);
+                        Stm32F0Parameters.OptionBytesStartAddress, FpgaApiMb3V03, Stm32F0Parameters, kvPairs);
                     MemoryRegions.Add(Wrp4OptionBytes);
                     break;
             }
@@ -252,7 +249,7 @@ Write protect option byte - 0x1FFF F80C
 
         #endregion
 
-        public Queue<DriverOperation> ConstructOperationQueue(ExecutionFlowType type, int[] enabledRegions)
+        public override Queue<DriverOperation> ConstructOperationQueue(ExecutionFlowType type, int[] enabledRegions)
         {
             var queue = new Queue<DriverOperation>();
 
