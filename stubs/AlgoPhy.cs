@@ -19,6 +19,7 @@ namespace AlgoPhy
         private const uint Status = 0x00, Command = 0x04, DataLength = 0x08, Address = 0x0C, Data = 0x10;
         private const uint ParamA = 0x18, ParamB = 0x1C, ParamC = 0x20, ParamD = 0x24, ParamE = 0x28, ParamF = 0x2C;
         private const uint FlashBase = 0x08000000, OptionBase = 0x1FFFF800, Dhcsr = 0xE000EDF0;
+        private const uint Dcrsr = 0xE000EDF4, Dcrdr = 0xE000EDF8;
         private const uint FlashKeyr = 0x40022004, FlashOptKeyr = 0x40022008, FlashSr = 0x4002200C;
         private const uint FlashCr = 0x40022010, FlashObr = 0x4002201C, FlashWrpr = 0x40022020;
         private const uint Key1 = 0x45670123, Key2 = 0xCDEF89AB;
@@ -28,6 +29,8 @@ namespace AlgoPhy
         private readonly Dictionary<uint, uint> _mailbox = new Dictionary<uint, uint>();
         // The chip's registers and RAM: every address that is not flash, option bytes or an ID.
         private readonly Dictionary<uint, uint> _memory = new Dictionary<uint, uint>();
+        // The core registers, by their DCRSR register number.
+        private readonly Dictionary<uint, uint> _core = new Dictionary<uint, uint>();
         private readonly byte[] _flash;
         private readonly byte[] _optionBytes;
         private readonly uint _idCode;
@@ -124,6 +127,7 @@ namespace AlgoPhy
         {
             _powered = false;
             _memory.Clear();
+            _core.Clear();
         }
 
         /// <summary> EX5 is the chip's reset line: low resets it. </summary>
@@ -195,6 +199,10 @@ namespace AlgoPhy
                     Write(a + 0xDF8, c, 2);
                     Write(a + 0xDF4, b, 2);
                     return 0;
+                case 0x0C: // SWD_COMPARE_CORE: the register is read through DCRSR and DCRDR
+                    Write(a + 0xDF4, b & ~0x10000u, 2);
+                    _mailbox[Data] = Read(a + 0xDF8);
+                    return (Mb(Data) & Mb(ParamD)) == (c & Mb(ParamD)) ? 0u : 1u;
                 case 0x0E: // SWD_DELAY
                 case 0x10: // SWD_INIT
                     return 0;
@@ -339,6 +347,13 @@ namespace AlgoPhy
                     }
                     if ((data & CrOblLaunch) != 0)
                         Reset();
+                    break;
+                case Dcrsr: // REGWnR set moves DCRDR into the core register, clear moves it back
+                    if ((data & 0x10000) != 0)
+                        _core[data & 0x1F] = _memory.GetValueOrDefault(Dcrdr);
+                    else
+                        _memory[Dcrdr] = _core.GetValueOrDefault(data & 0x1F);
+                    _memory[word] = data;
                     break;
                 default:
                     _memory[word] = data;

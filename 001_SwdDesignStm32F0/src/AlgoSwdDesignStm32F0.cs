@@ -152,6 +152,7 @@ namespace SwdDesignStm32F0
                 if (readValue == 0) break;
                 System.Threading.Thread.Sleep(1);
             }
+            uint status = readValue;
 
             // Need to read the result from uP 4 bytes at a time, handle little endian coming back as a word
             for (uint i = 0; i < length; i += 4)
@@ -164,14 +165,13 @@ namespace SwdDesignStm32F0
                 buffer[offset + i + 3] = (byte) (readValue >> 24);
             }
 
-            // readValue now holds the last buffer word, not the status. The result depends on the
-            // data that was read.
-            return readValue != 0;
+            // The status of the block read decides the result, not the data that was read.
+            return status != 0;
         }
 
         /// <summary>
-        /// Fail is set only when the status reports 1 within the polling window. A timeout leaves
-        /// Fail at its default.
+        /// Fail is set when the status reports 1 within the polling window, or is still busy after
+        /// it.
         /// </summary>
         public MbApiResponse SWD_VerifyBlock(uint reqPacket, byte[] buffer, uint offset, uint length)
         {
@@ -224,6 +224,13 @@ namespace SwdDesignStm32F0
                     break;
                 }
                 System.Threading.Thread.Sleep(1);
+            }
+
+            // A status still above 1 after the polling window means the compare did not finish.
+            if (readValue > 1)
+            {
+                result.ResponseString = $"Verify TimeOut Fail - Value:0x{readValue:X}";
+                result.Fail = true;
             }
 
             return result;
@@ -506,7 +513,7 @@ namespace SwdDesignStm32F0
             _api.MBWriteMemory(expected, (uint)MbRegister.MB_PARAM_C);
             _api.MBWriteMemory(mask, (uint)MbRegister.MB_PARAM_D);
             _api.MBWriteMemory(maxRetries, (uint)MbRegister.MB_PARAM_E);
-            _api.MBWriteMemory(MbCommands.SWD_READ_MEMSET, (uint)MbRegister.MB_COMMAND_WORD);
+            _api.MBWriteMemory(MbCommands.SWD_COMPARE_CORE, (uint)MbRegister.MB_COMMAND_WORD);
 
             for (int i = 0; i < 100; ++i)
             {
