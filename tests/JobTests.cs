@@ -59,6 +59,20 @@ namespace Tests
             _host.Run(new DriverOperation(type, null, new[] { region }));
         }
 
+        /// <summary> The host's part of a flash operation, fed one page-sized slice at a time. </summary>
+        private void BySlices(IConsumeDataV3 operation, byte[] data)
+        {
+            operation.BeginRange(Flash, 0);
+            for (var offset = 0; offset < data.Length; offset += (int)operation.SliceSize)
+            {
+                var slice = new MultiSlice { Data = data[offset..(offset + (int)operation.SliceSize)], Length = operation.SliceSize, NumberOfSlices = 1 };
+                operation.BeginWrite(slice);
+                _api.StartWriteDmaTransfer(slice.Data, (int)slice.Length);
+                operation.EndWrite(slice);
+            }
+            operation.EndRange(new int[0]);
+        }
+
         private static void Fails(ErrorCodes code, Action action)
         {
             Assert.Equal(code, Assert.Throws<ViperException>(action).ErrorCode);
@@ -134,6 +148,25 @@ namespace Tests
             Assert.Equal(_host.RegionData(Flash), _host.Read(Flash));
             _host.Image = Pages(5, 0x400);
             Fails(ErrorCodes.VERIFY_FAILED, () => Run(DriverOperationType.RegionVerify, RegionMappings.FlashRegion));
+        }
+
+        [Fact]
+        public void EachSliceOfARangeWorksOnItsOwnPage()
+        {
+            PoweredUp();
+            Job(JobBceProcessEraseBlankCheck.EraseOnly);
+            var image = Enumerable.Repeat((byte)0xFF, 0x800).Concat(Pages(1, 0x800)).ToArray();
+
+            BySlices(Flash.Operations.OfType<AlgoStm32F0Write>().Single(), image);
+            BySlices(Flash.Operations.OfType<AlgoStm32F0Verify>().Single(), image);
+            var read = Flash.Operations.OfType<AlgoStm32F0Read>().Single();
+            var pages = new[] { new byte[0x800], new byte[0x800] };
+            read.BeginRange(Flash, 0);
+            foreach (var page in pages)
+                read.Read(new MultiSlice { Data = page, Length = page.Length, NumberOfSlices = 1 });
+            Assert.Equal(image, pages[0].Concat(pages[1]));
+
+            Fails(ErrorCodes.BlankCheckFailed, () => BySlices(Flash.BlankCheckOperation.Single(), Enumerable.Repeat((byte)0xFF, 0x1000).ToArray()));
         }
 
         [Theory]

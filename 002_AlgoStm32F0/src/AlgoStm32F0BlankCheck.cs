@@ -56,8 +56,8 @@ namespace AlgoStm32F0
 
         public void BeginWrite(IMultiSlice slice)
         {
-            // _startOffset comes from BeginRange. The DMA compare covers slice.Length bytes
-            // starting at that offset.
+            // _startOffset comes from BeginRange and moves on after each slice. The DMA compare
+            // covers slice.Length bytes starting at that offset.
             var ret = _parms.AlgoSwdDesignStm32F.SWD_StartVerifyBlockDma(_startOffset, (uint)slice.Length);
             if (ret.Fail)
             {
@@ -75,6 +75,7 @@ namespace AlgoStm32F0
                 throw new ViperExceptions.ViperException(AlgoFoundation.ErrorCodes.BlankCheckFailed,
                     ret.ResponseString);
             }
+            this._startOffset += (uint)slice.Length;
 
             // The watchdog is refreshed after each slice so that it cannot reset the target
             // between slices.

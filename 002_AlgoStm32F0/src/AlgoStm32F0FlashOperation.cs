@@ -9,7 +9,7 @@ namespace AlgoStm32F0
     /// <summary>
     /// What the flash program, read and verify have in common. The range is set up as the blank
     /// check sets it up: watchdog reload, start offset, refusal of a read-protected chip, 32-bit AP
-    /// with address increment.
+    /// with address increment. Each slice moves the offset on past it.
     /// </summary>
     [Serializable]
     public abstract class AlgoStm32F0FlashOperation

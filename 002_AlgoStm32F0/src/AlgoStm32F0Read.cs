@@ -28,6 +28,7 @@ namespace AlgoStm32F0
             {
                 throw new ViperExceptions.ViperException(AlgoFoundation.ErrorCodes.ERROR_DEVICE_READERROR, ret.ResponseString);
             }
+            _startOffset += (uint)slice.Length;
         }
     }
 }

@@ -37,6 +37,7 @@ namespace AlgoStm32F0
             {
                 throw new ViperExceptions.ViperException(AlgoFoundation.ErrorCodes.VERIFY_FAILED, ret.ResponseString);
             }
+            _startOffset += (uint)slice.Length;
 
             ReloadWatchdog();
         }

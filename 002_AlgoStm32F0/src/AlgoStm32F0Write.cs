@@ -64,6 +64,7 @@ namespace AlgoStm32F0
                 throw new ViperExceptions.ViperException(AlgoFoundation.ErrorCodes.PROGRAM_MEMORY_FAILED,
                     " Exceeded Program Main Array timeout ... ");
             }
+            _startOffset += (uint)slice.Length;
 
             ReloadWatchdog();
         }
