@@ -105,7 +105,7 @@ namespace Tests
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
-        public void ValidatePassesAfterInit(bool x0)
+        public void ValidatePassesAfterInitAndRefusesAClearedReservedUserBit(bool x0)
         {
             var driver = x0 ? new AlgoStm32F0X0() : new AlgoStm32F0.AlgoStm32F0();
             driver.Init();
@@ -113,6 +113,14 @@ namespace Tests
 
             Assert.True(driver.Validate(ref errors));
             Assert.Empty(errors);
+
+            var feature = new Dictionary<string, string> { { "IsDataAlgoBound", "true" } };
+            if (x0)
+                (driver.Wrp2OptionBytes = new AlgoStm32F0OptionBytes2Wrp("Option Bytes", 0x1FFFF800, null, driver.Stm32F0Parameters, feature, 0x80)).UserOptionByte.Value = 0x7F;
+            else
+                (driver.Wrp4OptionBytes = new AlgoStm32F0OptionBytes4Wrp("Option Bytes", 0x1FFFF800, null, driver.Stm32F0Parameters, feature, 0x80)).UserOptionByte.Value = 0x7F;
+            Assert.False(driver.Validate(ref errors));
+            Assert.Single(errors);
         }
     }
 }

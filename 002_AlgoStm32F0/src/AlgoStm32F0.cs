@@ -242,11 +242,11 @@ namespace AlgoStm32F0
                 case AlgoTypeStm32F0.STM32F03x:
                 case AlgoTypeStm32F0.STM32F04x:
                 case AlgoTypeStm32F0.STM32F05x:
-                    result |= Wrp2OptionBytes.Validate(ref errors);
+                    result &= Wrp2OptionBytes.Validate(ref errors);
                     break;
                 case AlgoTypeStm32F0.STM32F07x:
                 case AlgoTypeStm32F0.STM32F09x:
-                    result |= Wrp4OptionBytes.Validate(ref errors);
+                    result &= Wrp4OptionBytes.Validate(ref errors);
                     break;
             }
 

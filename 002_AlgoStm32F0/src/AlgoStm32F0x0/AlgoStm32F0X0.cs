@@ -218,13 +218,13 @@ Write protect option byte - 0x1FFF F80C
             {
                 case AlgoTypeStm32F0X0.Stm32F030:
                 case AlgoTypeStm32F0X0.Stm32F070:
-                    // With ||, the option byte check runs only when the operation check returned
-                    // false; when it returned true, the option byte errors are never collected.
-                    valRun = valRun || Wrp2OptionBytes.Validate(ref errors);
+                    // The option bytes are always checked, and their errors collected; both checks
+                    // must pass.
+                    valRun &= Wrp2OptionBytes.Validate(ref errors);
                     break;
                 case AlgoTypeStm32F0X0.Stm32F030C:
                 case AlgoTypeStm32F0X0.Stm32F070B:
-                    valRun = valRun || Wrp4OptionBytes.Validate(ref errors);
+                    valRun &= Wrp4OptionBytes.Validate(ref errors);
                     break;
             }
 
