@@ -72,7 +72,7 @@ namespace AlgoStm32F0
 
             // Memory accesses use 32-bit width from this point on, and the CPUID read below uses
             // it.
-            this._params.AlgoSwdDesignStm32F.SWD_Write32(SwdCommand.SWD_AP_CSW_WR, this._params.ApSelectInitVal | SwdRegisterBits.SWD_AP_CSW_32BIT);
+            this._params.AlgoSwdDesignStm32F.SWD_Write32(SwdCommand.SWD_AP_CSW_WR, this._params.ApCswInitValue | SwdRegisterBits.SWD_AP_CSW_32BIT);
 
             // Now we can read the Cortex's CPUID register to test memory access.
             this._params.AlgoSwdDesignStm32F.SWD_ReadMemSet(ref dpIdRd, this._params.NvicBaseAddress + SwdAddressOffset.CPUID_ADDR_OFFSET, "", false);
