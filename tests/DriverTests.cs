@@ -88,8 +88,9 @@ namespace Tests
 
             var queue = Queue(driver, ExecutionFlowType.JobSequenceOperation, JobBceProcessEraseBlankCheck.BlankCheckEraseBlankCheck,
                 JobProcessProgramVerify.ProgramVerify, new[] { 0, 1 });
-            Assert.Equal(Expect((Op.Run, null), (Op.Erase, null), (Op.RegionBlankCheck, new[] { 0 }), (Op.RegionWrite, new[] { 0 }),
-                (Op.RegionVerify, new[] { 0 }), (Op.RegionWrite, new[] { 1 }), (Op.RegionVerify, new[] { 1 })), Describe(queue));
+            Assert.Equal(Expect((Op.Run, null), (Op.RegionBlankCheck, new[] { 0 }), (Op.Erase, null), (Op.RegionBlankCheck, new[] { 0 }),
+                (Op.RegionWrite, new[] { 0 }), (Op.RegionVerify, new[] { 0 }), (Op.RegionWrite, new[] { 1 }), (Op.RegionVerify, new[] { 1 })),
+                Describe(queue));
 
             queue = Queue(driver, ExecutionFlowType.JobSequenceOperation, JobBceProcessEraseBlankCheck.BlankCheckOnly,
                 JobProcessVerify.VerifyOnly, new[] { 1 });

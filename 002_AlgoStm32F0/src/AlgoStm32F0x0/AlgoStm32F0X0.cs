@@ -265,8 +265,12 @@ Write protect option byte - 0x1FFF F80C
 
                 //Initialize queue
                 int bceDirEnum = Convert.ToInt32(JobBceProcessEnum);
-                // Erase is queued before blank check, so the combined modes blank check the flash
-                // only after it has been erased.
+                // The blank-check, erase, blank-check mode checks the flash once before the erase.
+                if (bceDirEnum == (int) JobBceProcessEraseBlankCheck.BlankCheckEraseBlankCheck)
+                    queue.Enqueue(new DriverOperation(DriverOperationType.BlankCheckOp,
+                        regionIds: new[] {RegionMappings.FlashRegion}));
+                // The erase is queued before the other blank check, so the combined modes blank
+                // check the flash after it has been erased.
                 if (bceDirEnum == (int) JobBceProcessEraseBlankCheck.BlankCheckEraseBlankCheck ||
                     bceDirEnum == (int) JobBceProcessEraseBlankCheck.EraseBlankCheck ||
                     bceDirEnum == (int) JobBceProcessEraseBlankCheck.EraseOnly)
