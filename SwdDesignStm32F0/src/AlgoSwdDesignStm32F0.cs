@@ -37,7 +37,7 @@ namespace SwdDesignStm32F0
             // that, its value is returned as the result, so callers read it as a failure.
             for (int i = 0; i < 100; ++i)
             {
-                readValue = _api.MBReadMemory((uint)MbRegister.MB_COMMAND_WORD);
+                readValue = _api.MBReadMemory(MbRegister.MB_COMMAND_WORD);
                 if (readValue == 0)
                     break;
             }
@@ -50,7 +50,7 @@ namespace SwdDesignStm32F0
             // Wait for new command execution to complete
             for (int i = 0; i < 10000; ++i)
             {
-                readValue = _api.MBReadMemory((uint)MbRegister.MB_STATUS_WORD);
+                readValue = _api.MBReadMemory(MbRegister.MB_STATUS_WORD);
                 // Only 0, 1 and 2 end the wait. Any other status counts as still busy, and if the
                 // loop runs out, that busy value is returned.
                 if (readValue == 0 || readValue == 1 || readValue == 2) break;
@@ -67,15 +67,15 @@ namespace SwdDesignStm32F0
 
         public uint SwitchJtagToSwd()
         {
-            _api.MBWriteMemory(0x00000010, (uint)MbRegister.MB_COMMAND_WORD);
+            _api.MBWriteMemory(0x00000010, MbRegister.MB_COMMAND_WORD);
             return WaitCommandExecution();
         }
 
         public uint SWD_Delay(uint clocks, uint usDelay)
         {
-            _api.MBWriteMemory(clocks, (uint)MbRegister.MB_PARAM_A);
-            _api.MBWriteMemory(usDelay, (uint)MbRegister.MB_PARAM_B);
-            _api.MBWriteMemory(MbCommands.SWD_DELAY, (uint)MbRegister.MB_COMMAND_WORD);
+            _api.MBWriteMemory(clocks, MbRegister.MB_PARAM_A);
+            _api.MBWriteMemory(usDelay, MbRegister.MB_PARAM_B);
+            _api.MBWriteMemory(MbCommands.SWD_DELAY, MbRegister.MB_COMMAND_WORD);
             return WaitCommandExecution();
         }
 
@@ -86,11 +86,11 @@ namespace SwdDesignStm32F0
         /// </summary>
         public bool SWD_Read32(uint reqPacket, ref uint pReadData32, bool debug = false)
         {
-            _api.MBWriteMemory(reqPacket, (uint)MbRegister.MB_PARAM_A);
-            _api.MBWriteMemory(MbCommands.SWD_READ, (uint)MbRegister.MB_COMMAND_WORD);
+            _api.MBWriteMemory(reqPacket, MbRegister.MB_PARAM_A);
+            _api.MBWriteMemory(MbCommands.SWD_READ, MbRegister.MB_COMMAND_WORD);
 
             var result = WaitCommandExecution();
-            pReadData32 = _api.MBReadMemory((uint)MbRegister.MB_DATA);
+            pReadData32 = _api.MBReadMemory(MbRegister.MB_DATA);
 
             if(debug)
                 Logger.Info("SWD_Read32 - Status:{0:X} - Send CMD:0x{1:X8} - Return Value:{2:X8} ", result, reqPacket, pReadData32);
@@ -108,23 +108,23 @@ namespace SwdDesignStm32F0
         public bool SWD_Compare32(uint reqPacket, uint pCompareData32, uint pCompareMask32)
         {
             uint pReadData32 = 0;
-            _api.MBWriteMemory(reqPacket, (uint)MbRegister.MB_PARAM_A);
-            _api.MBWriteMemory(MbCommands.SWD_READ, (uint)MbRegister.MB_COMMAND_WORD);
+            _api.MBWriteMemory(reqPacket, MbRegister.MB_PARAM_A);
+            _api.MBWriteMemory(MbCommands.SWD_READ, MbRegister.MB_COMMAND_WORD);
             
             // Wait for SWD-DP to process the request
             WaitCommandExecution();
 
             // Get result and extract
-            pReadData32 = _api.MBReadMemory((uint)MbRegister.MB_DATA);
+            pReadData32 = _api.MBReadMemory(MbRegister.MB_DATA);
 
            return ((pReadData32 & pCompareMask32) != (pCompareData32 & pCompareMask32));
         }
 
         public bool SWD_Write32(uint reqPacket, uint dataPacket)
         {
-            _api.MBWriteMemory(reqPacket, (uint)MbRegister.MB_PARAM_A);
-            _api.MBWriteMemory(dataPacket, (uint)MbRegister.MB_PARAM_B);
-            _api.MBWriteMemory(MbCommands.SWD_WRITE, (uint)MbRegister.MB_COMMAND_WORD);
+            _api.MBWriteMemory(reqPacket, MbRegister.MB_PARAM_A);
+            _api.MBWriteMemory(dataPacket, MbRegister.MB_PARAM_B);
+            _api.MBWriteMemory(MbCommands.SWD_WRITE, MbRegister.MB_COMMAND_WORD);
 
             // Wait for SWD-DP to process the request
             return (WaitCommandExecution() != 0);
@@ -138,17 +138,17 @@ namespace SwdDesignStm32F0
         public bool SWD_ReadBlock(uint reqPacket, byte[] buffer, uint offset, uint length)
         {
             uint readValue = 1;
-            _api.MBWriteMemory(reqPacket, (uint)MbRegister.MB_PARAM_A);
+            _api.MBWriteMemory(reqPacket, MbRegister.MB_PARAM_A);
             // The soft processor places the block at _mbBufferAddress in its own memory, and the
             // words are fetched from there afterwards.
-            _api.MBWriteMemory(_mbBufferAddress, (uint)MbRegister.MB_ADDRESS);
-            _api.MBWriteMemory(length, (uint)MbRegister.MB_DATA_LENGTH);
-            _api.MBWriteMemory(MbCommands.SWD_READ_BLK, (uint)MbRegister.MB_COMMAND_WORD);
+            _api.MBWriteMemory(_mbBufferAddress, MbRegister.MB_ADDRESS);
+            _api.MBWriteMemory(length, MbRegister.MB_DATA_LENGTH);
+            _api.MBWriteMemory(MbCommands.SWD_READ_BLK, MbRegister.MB_COMMAND_WORD);
 
             // Wait for block read to complete
             for (int i = 0; i < 100; ++i)
             {
-                readValue = _api.MBReadMemory((uint)MbRegister.MB_STATUS_WORD);
+                readValue = _api.MBReadMemory(MbRegister.MB_STATUS_WORD);
                 if (readValue == 0) break;
                 System.Threading.Thread.Sleep(1);
             }
@@ -178,9 +178,9 @@ namespace SwdDesignStm32F0
             MbApiResponse result = new MbApiResponse();
 
             uint readValue = 1;
-            _api.MBWriteMemory(reqPacket, (uint)MbRegister.MB_PARAM_A);
-            _api.MBWriteMemory(_mbBufferAddress, (uint)MbRegister.MB_ADDRESS);
-            _api.MBWriteMemory(length, (uint)MbRegister.MB_DATA_LENGTH);
+            _api.MBWriteMemory(reqPacket, MbRegister.MB_PARAM_A);
+            _api.MBWriteMemory(_mbBufferAddress, MbRegister.MB_ADDRESS);
+            _api.MBWriteMemory(length, MbRegister.MB_DATA_LENGTH);
 
             // Need to write block data to uP 4 bytes at a time
             uint j = 0;
@@ -202,12 +202,12 @@ namespace SwdDesignStm32F0
 
             // The command word is written last so the soft processor starts only after the whole
             // block is in its buffer.
-            _api.MBWriteMemory(MbCommands.SWD_COMPARE_BLK, (uint)MbRegister.MB_COMMAND_WORD);
+            _api.MBWriteMemory(MbCommands.SWD_COMPARE_BLK, MbRegister.MB_COMMAND_WORD);
 
             // Wait for block compare to complete
             for (int i = 0; i < 100; ++i)
             {
-                readValue = _api.MBReadMemory((uint)MbRegister.MB_STATUS_WORD);
+                readValue = _api.MBReadMemory(MbRegister.MB_STATUS_WORD);
                 if (readValue == 0) break;
 
                 // Status 1 marks a mismatch. PARAM_C, PARAM_D and PARAM_E then hold the actual
@@ -215,9 +215,9 @@ namespace SwdDesignStm32F0
                 if (readValue == 1)
                 {
                     // Compare failed to match
-                    uint pReadData32 = _api.MBReadMemory((uint)MbRegister.MB_PARAM_C);
-                    uint pCompareData32 = _api.MBReadMemory((uint)MbRegister.MB_PARAM_D);
-                    uint address = _api.MBReadMemory((uint)MbRegister.MB_PARAM_E);
+                    uint pReadData32 = _api.MBReadMemory(MbRegister.MB_PARAM_C);
+                    uint pCompareData32 = _api.MBReadMemory(MbRegister.MB_PARAM_D);
+                    uint address = _api.MBReadMemory(MbRegister.MB_PARAM_E);
 
                     result.ResponseString = $"Verify Fail - Expected:0x{pCompareData32:X8}, Actual:0x{pReadData32:X8}, Address:0x{address:X8}";
                     result.Fail = true;
@@ -248,9 +248,9 @@ namespace SwdDesignStm32F0
                 ResponseString = "Verify operation in progress"
             };
 
-            _api.MBWriteMemory(startAddress, (uint)MbRegister.MB_ADDRESS);
-            _api.MBWriteMemory(length, (uint)MbRegister.MB_DATA_LENGTH);
-            _api.MBWriteMemory(MbCommands.SWD_Verify_DMA, (uint)MbRegister.MB_COMMAND_WORD);
+            _api.MBWriteMemory(startAddress, MbRegister.MB_ADDRESS);
+            _api.MBWriteMemory(length, MbRegister.MB_DATA_LENGTH);
+            _api.MBWriteMemory(MbCommands.SWD_Verify_DMA, MbRegister.MB_COMMAND_WORD);
 
             // Immediate return - operation continues in background
             return result;
@@ -268,11 +268,11 @@ namespace SwdDesignStm32F0
                 ResponseString = "Write operation in progress"
             };
 
-            _api.MBWriteMemory(startAddress, (uint)MbRegister.MB_ADDRESS);
-            _api.MBWriteMemory(length, (uint)MbRegister.MB_DATA_LENGTH);
-            _api.MBWriteMemory(cswValue, (uint)MbRegister.MB_PARAM_A);
-            _api.MBWriteMemory(delayValue, (uint)MbRegister.MB_PARAM_B);
-            _api.MBWriteMemory(MbCommands.SWD_Write_DMA, (uint)MbRegister.MB_COMMAND_WORD);
+            _api.MBWriteMemory(startAddress, MbRegister.MB_ADDRESS);
+            _api.MBWriteMemory(length, MbRegister.MB_DATA_LENGTH);
+            _api.MBWriteMemory(cswValue, MbRegister.MB_PARAM_A);
+            _api.MBWriteMemory(delayValue, MbRegister.MB_PARAM_B);
+            _api.MBWriteMemory(MbCommands.SWD_Write_DMA, MbRegister.MB_COMMAND_WORD);
 
             // Immediate return - operation continues in background
             return result;
@@ -290,7 +290,7 @@ namespace SwdDesignStm32F0
             // Wait for block write to complete
             for (int i = 0; i < 1000; ++i)
             {
-                readValue = _api.MBReadMemory((uint)MbRegister.MB_STATUS_WORD);
+                readValue = _api.MBReadMemory(MbRegister.MB_STATUS_WORD);
                 if (readValue == 0)
                 {
                     result.ResponseString = "pass";
@@ -300,12 +300,12 @@ namespace SwdDesignStm32F0
                 if (readValue == 1)
                 {
                     // Compare failed to match
-                    uint pReadData32 = _api.MBReadMemory((uint)MbRegister.MB_PARAM_C);
-                    uint pCompareData32 = _api.MBReadMemory((uint)MbRegister.MB_PARAM_D);
-                    uint address = _api.MBReadMemory((uint)MbRegister.MB_PARAM_E);
-                    uint parity = _api.MBReadMemory((uint)MbRegister.MB_PARAM_F);
+                    uint pReadData32 = _api.MBReadMemory(MbRegister.MB_PARAM_C);
+                    uint pCompareData32 = _api.MBReadMemory(MbRegister.MB_PARAM_D);
+                    uint address = _api.MBReadMemory(MbRegister.MB_PARAM_E);
+                    uint mask = _api.MBReadMemory(MbRegister.MB_PARAM_F);
 
-                    result.ResponseString = $"DMA Operation Fail - Expected:0x{pCompareData32:X8}, Actual:0x{pReadData32:X8}, Address:0x{address:X8}, Mask:0x{parity:X8}";
+                    result.ResponseString = $"DMA Operation Fail - Expected:0x{pCompareData32:X8}, Actual:0x{pReadData32:X8}, Address:0x{address:X8}, Mask:0x{mask:X8}";
                     result.Fail = true;
                     break;
                 }
@@ -317,12 +317,12 @@ namespace SwdDesignStm32F0
             if (readValue > 1)
             {
                 // Compare failed to match
-                uint pReadData32 = _api.MBReadMemory((uint)MbRegister.MB_PARAM_C);
-                uint pCompareData32 = _api.MBReadMemory((uint)MbRegister.MB_PARAM_D);
-                uint address = _api.MBReadMemory((uint)MbRegister.MB_PARAM_E);
-                uint parity = _api.MBReadMemory((uint)MbRegister.MB_PARAM_F);
+                uint pReadData32 = _api.MBReadMemory(MbRegister.MB_PARAM_C);
+                uint pCompareData32 = _api.MBReadMemory(MbRegister.MB_PARAM_D);
+                uint address = _api.MBReadMemory(MbRegister.MB_PARAM_E);
+                uint mask = _api.MBReadMemory(MbRegister.MB_PARAM_F);
 
-                result.ResponseString = $"Verify TimeOut Fail - Expected:0x{pCompareData32:X8}, Actual:0x{pReadData32:X8}, Address:0x{address:X8}, Mask:0x{parity:X}";
+                result.ResponseString = $"Verify TimeOut Fail - Expected:0x{pCompareData32:X8}, Actual:0x{pReadData32:X8}, Address:0x{address:X8}, Mask:0x{mask:X}";
                 result.Fail = true;
             }
 
@@ -339,9 +339,9 @@ namespace SwdDesignStm32F0
             uint readValue = 0;
             Logger.Info("SWD_ReadBlockDma - Start Address:{0:X} - Length :0x{1:X} ", startAddress, length);
             MbApiResponse result = new MbApiResponse() { Fail = false, ResponseString = "Read operation in progress" };
-            _api.MBWriteMemory(startAddress, (uint)MbRegister.MB_ADDRESS);
-            _api.MBWriteMemory((uint)length, (uint)MbRegister.MB_DATA_LENGTH);
-            _api.MBWriteMemory(MbCommands.SWD_Read_DMA, (uint)MbRegister.MB_COMMAND_WORD);
+            _api.MBWriteMemory(startAddress, MbRegister.MB_ADDRESS);
+            _api.MBWriteMemory((uint)length, MbRegister.MB_DATA_LENGTH);
+            _api.MBWriteMemory(MbCommands.SWD_Read_DMA, MbRegister.MB_COMMAND_WORD);
             
 
            _api.StartReadDmaTransfer(data,length);
@@ -352,7 +352,7 @@ namespace SwdDesignStm32F0
             // pass and status 1 means read failure.
             for (int i = 0; i < 2000; ++i)
             {
-                readValue = _api.MBReadMemory((uint)MbRegister.MB_STATUS_WORD);
+                readValue = _api.MBReadMemory(MbRegister.MB_STATUS_WORD);
                 Logger.Info("SWD_ReadBlockDma - Status Value: {0:X} ", readValue);
                 if (readValue == 0)
                 {
@@ -401,10 +401,10 @@ namespace SwdDesignStm32F0
         private bool SWD_WriteBlockMethod(uint reqPacket, byte[] buffer, uint offset, uint length, uint progDelay, bool writeDouble)
         {
             uint readValue = 1;
-            _api.MBWriteMemory(reqPacket, (uint)MbRegister.MB_PARAM_A);
-            _api.MBWriteMemory(progDelay, (uint)MbRegister.MB_PARAM_B);
-            _api.MBWriteMemory(12*1024, (uint)MbRegister.MB_ADDRESS);
-            _api.MBWriteMemory(length, (uint)MbRegister.MB_DATA_LENGTH);
+            _api.MBWriteMemory(reqPacket, MbRegister.MB_PARAM_A);
+            _api.MBWriteMemory(progDelay, MbRegister.MB_PARAM_B);
+            _api.MBWriteMemory(12*1024, MbRegister.MB_ADDRESS);
+            _api.MBWriteMemory(length, MbRegister.MB_DATA_LENGTH);
 
             // Need to write block data to uP 4 bytes at a time
             for (uint i = 0; i < length; i += 4)
@@ -418,12 +418,12 @@ namespace SwdDesignStm32F0
 
             // The command word is written last so the soft processor starts only after the whole
             // block is staged. writeDouble selects the double-write variant of the command.
-            _api.MBWriteMemory((uint)(writeDouble ? MbCommands.SWD_WRITE_BLK_DBL : MbCommands.SWD_WRITE_BLK), (uint)MbRegister.MB_COMMAND_WORD);
+            _api.MBWriteMemory(writeDouble ? MbCommands.SWD_WRITE_BLK_DBL : MbCommands.SWD_WRITE_BLK, MbRegister.MB_COMMAND_WORD);
 
             // Wait for block write to complete
             for (int i = 0; i < 1000; ++i)
             {
-                readValue = _api.MBReadMemory((uint)MbRegister.MB_STATUS_WORD);
+                readValue = _api.MBReadMemory(MbRegister.MB_STATUS_WORD);
                 if (readValue == 0) break;
                 System.Threading.Thread.Sleep(10);
             }
@@ -433,20 +433,20 @@ namespace SwdDesignStm32F0
 
         public bool SWD_ReadMemSet(ref uint pReadData32, uint address, string str = "", bool debugLog = false)
         {
-            _api.MBWriteMemory(address, (uint)MbRegister.MB_PARAM_A);
-            _api.MBWriteMemory(MbCommands.SWD_READ_MEMSET, (uint)MbRegister.MB_COMMAND_WORD);
+            _api.MBWriteMemory(address, MbRegister.MB_PARAM_A);
+            _api.MBWriteMemory(MbCommands.SWD_READ_MEMSET, MbRegister.MB_COMMAND_WORD);
 
             var result = WaitCommandExecution();
-            pReadData32 = _api.MBReadMemory((uint)MbRegister.MB_DATA, debugLog);
+            pReadData32 = _api.MBReadMemory(MbRegister.MB_DATA, debugLog);
 
             return result != 0;
         }
 
         public bool SWD_WriteMemSet(uint address, uint data)
         {
-            _api.MBWriteMemory(address, (uint)MbRegister.MB_PARAM_A);
-            _api.MBWriteMemory(data, (uint)MbRegister.MB_PARAM_B);
-            _api.MBWriteMemory(MbCommands.SWD_WRITE_MEMSET, (uint)MbRegister.MB_COMMAND_WORD);
+            _api.MBWriteMemory(address, MbRegister.MB_PARAM_A);
+            _api.MBWriteMemory(data, MbRegister.MB_PARAM_B);
+            _api.MBWriteMemory(MbCommands.SWD_WRITE_MEMSET, MbRegister.MB_COMMAND_WORD);
 
             return (WaitCommandExecution() != 0);
         }
@@ -457,15 +457,15 @@ namespace SwdDesignStm32F0
         /// </summary>
         public bool SWD_CompareMemSet(uint address, uint expected, uint mask, uint maxRetries = 0)
         {
-            _api.MBWriteMemory(address, (uint)MbRegister.MB_PARAM_A);
-            _api.MBWriteMemory(expected, (uint)MbRegister.MB_PARAM_B);
-            _api.MBWriteMemory(mask, (uint)MbRegister.MB_PARAM_C);
-            _api.MBWriteMemory(maxRetries, (uint)MbRegister.MB_PARAM_D);
-            _api.MBWriteMemory(MbCommands.SWD_COMPARE_MEMSET, (uint)MbRegister.MB_COMMAND_WORD);
+            _api.MBWriteMemory(address, MbRegister.MB_PARAM_A);
+            _api.MBWriteMemory(expected, MbRegister.MB_PARAM_B);
+            _api.MBWriteMemory(mask, MbRegister.MB_PARAM_C);
+            _api.MBWriteMemory(maxRetries, MbRegister.MB_PARAM_D);
+            _api.MBWriteMemory(MbCommands.SWD_COMPARE_MEMSET, MbRegister.MB_COMMAND_WORD);
 
             var result = WaitCommandExecution();
 
-            var pReadData32 = _api.MBReadMemory((uint)MbRegister.MB_DATA);
+            var pReadData32 = _api.MBReadMemory(MbRegister.MB_DATA);
 
             if (result != 0)
             {
@@ -485,15 +485,15 @@ namespace SwdDesignStm32F0
         public bool SWD_WriteCore(uint address, uint coreReg, uint data)
         {
             uint readValue = 1;
-            _api.MBWriteMemory(address, (uint)MbRegister.MB_PARAM_A);
-            _api.MBWriteMemory(coreReg, (uint)MbRegister.MB_PARAM_B);
-            _api.MBWriteMemory(data, (uint)MbRegister.MB_PARAM_C);
-            _api.MBWriteMemory(MbCommands.SWD_WRITE_CORE, (uint)MbRegister.MB_COMMAND_WORD);
+            _api.MBWriteMemory(address, MbRegister.MB_PARAM_A);
+            _api.MBWriteMemory(coreReg, MbRegister.MB_PARAM_B);
+            _api.MBWriteMemory(data, MbRegister.MB_PARAM_C);
+            _api.MBWriteMemory(MbCommands.SWD_WRITE_CORE, MbRegister.MB_COMMAND_WORD);
 
             // Wait for core write to complete
             for (int i = 0; i < 100; ++i)
             {
-                readValue = _api.MBReadMemory((uint)MbRegister.MB_STATUS_WORD);
+                readValue = _api.MBReadMemory(MbRegister.MB_STATUS_WORD);
                 if (readValue == 0) break;
                 System.Threading.Thread.Sleep(1);
             }
@@ -508,21 +508,21 @@ namespace SwdDesignStm32F0
         public bool SWD_CompareCore(uint address, uint coreReg, uint expected, uint mask, uint maxRetries = 0)
         {
             uint readValue = 1;
-            _api.MBWriteMemory(address, (uint)MbRegister.MB_PARAM_A);
-            _api.MBWriteMemory(coreReg, (uint)MbRegister.MB_PARAM_B);
-            _api.MBWriteMemory(expected, (uint)MbRegister.MB_PARAM_C);
-            _api.MBWriteMemory(mask, (uint)MbRegister.MB_PARAM_D);
-            _api.MBWriteMemory(maxRetries, (uint)MbRegister.MB_PARAM_E);
-            _api.MBWriteMemory(MbCommands.SWD_COMPARE_CORE, (uint)MbRegister.MB_COMMAND_WORD);
+            _api.MBWriteMemory(address, MbRegister.MB_PARAM_A);
+            _api.MBWriteMemory(coreReg, MbRegister.MB_PARAM_B);
+            _api.MBWriteMemory(expected, MbRegister.MB_PARAM_C);
+            _api.MBWriteMemory(mask, MbRegister.MB_PARAM_D);
+            _api.MBWriteMemory(maxRetries, MbRegister.MB_PARAM_E);
+            _api.MBWriteMemory(MbCommands.SWD_COMPARE_CORE, MbRegister.MB_COMMAND_WORD);
 
             for (int i = 0; i < 100; ++i)
             {
-                readValue = _api.MBReadMemory((uint)MbRegister.MB_STATUS_WORD);
+                readValue = _api.MBReadMemory(MbRegister.MB_STATUS_WORD);
                 if (readValue == 0) break;
                 System.Threading.Thread.Sleep(1);
             }
 
-            var pReadData32 = _api.MBReadMemory((uint)MbRegister.MB_DATA);
+            var pReadData32 = _api.MBReadMemory(MbRegister.MB_DATA);
 
             return (expected & mask) != (pReadData32 & mask);
         }
