@@ -299,36 +299,36 @@ namespace AlgoStm32F0
                     jobBceProcessEnum == (int)JobBceProcessEraseBlankCheck.BlankCheckOnly)
                 {
                     // Blank check
-                    queue.Enqueue(new DriverOperation(DriverOperationType.RegionBlankCheck, null, new[] { 0 }));
+                    queue.Enqueue(new DriverOperation(DriverOperationType.RegionBlankCheck, null, new[] { RegionMappings.FlashRegion }));
                 }
 
                 // Global or single region operations
-                if (enabledRegions != null && enabledRegions.Contains(0))
+                if (enabledRegions != null && enabledRegions.Contains(RegionMappings.FlashRegion))
                 {
                     // A job-process value that matches neither case adds nothing for this region.
                     switch (jobProcessEnum)
                     {
                         case (int)JobProcessGmReadProgVerify.GlobalRpvOperation:
-                            queue.Enqueue(new DriverOperation(DriverOperationType.RegionWrite, null, new[] { 0 }));
-                            queue.Enqueue(new DriverOperation(DriverOperationType.RegionVerify, null, new[] { 0 }));
+                            queue.Enqueue(new DriverOperation(DriverOperationType.RegionWrite, null, new[] { RegionMappings.FlashRegion }));
+                            queue.Enqueue(new DriverOperation(DriverOperationType.RegionVerify, null, new[] { RegionMappings.FlashRegion }));
                             break;
                         // The single-region program-check-verify mode only verifies. It assumes
                         // the data is already programmed.
                         case (int)JobProcessSrProgCheckVerify.SingleRegionProgramCheckVerify:
-                            queue.Enqueue(new DriverOperation(DriverOperationType.RegionVerify, null, new[] { 0 }));
+                            queue.Enqueue(new DriverOperation(DriverOperationType.RegionVerify, null, new[] { RegionMappings.FlashRegion }));
                             break;
                     }
                 }
-                if (enabledRegions != null && enabledRegions.Contains(1))
+                if (enabledRegions != null && enabledRegions.Contains(RegionMappings.OptionBytesRegion))
                 {
                     switch (jobProcessEnum)
                     {
                         case (int)JobProcessGmReadProgVerify.GlobalRpvOperation:
-                            queue.Enqueue(new DriverOperation(DriverOperationType.RegionWrite, null, new[] { 1 }));
-                            queue.Enqueue(new DriverOperation(DriverOperationType.RegionVerify, null, new[] { 1 }));
+                            queue.Enqueue(new DriverOperation(DriverOperationType.RegionWrite, null, new[] { RegionMappings.OptionBytesRegion }));
+                            queue.Enqueue(new DriverOperation(DriverOperationType.RegionVerify, null, new[] { RegionMappings.OptionBytesRegion }));
                             break;
                         case (int)JobProcessSrProgCheckVerify.SingleRegionProgramCheckVerify:
-                            queue.Enqueue(new DriverOperation(DriverOperationType.RegionVerify, null, new[] { 1 }));
+                            queue.Enqueue(new DriverOperation(DriverOperationType.RegionVerify, null, new[] { RegionMappings.OptionBytesRegion }));
                             break;
                     }
                 }

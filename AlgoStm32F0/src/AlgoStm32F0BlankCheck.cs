@@ -81,7 +81,7 @@ namespace AlgoStm32F0
             // between slices.
             if (_parms.IWDGon)
             {
-                _parms.AlgoSwdDesignStm32F.SWD_WriteMemSet(IwdgAddressOffset.IWDG_BASE + IwdgRegisterOffset.IWDG_KR, 0xAAAAU);
+                _parms.AlgoSwdDesignStm32F.SWD_WriteMemSet(IwdgAddressOffset.IWDG_BASE + IwdgRegisterOffset.IWDG_KR, Stm32FRegisterValues.IWDG_KR_KEY_RELOAD);
             }
 
         }
@@ -90,7 +90,7 @@ namespace AlgoStm32F0
         {
             if (_parms.IWDGon)
             {
-                _parms.AlgoSwdDesignStm32F.SWD_WriteMemSet(IwdgAddressOffset.IWDG_BASE + IwdgRegisterOffset.IWDG_KR, 0xAAAAU);  // IWDG_KeyReload )
+                _parms.AlgoSwdDesignStm32F.SWD_WriteMemSet(IwdgAddressOffset.IWDG_BASE + IwdgRegisterOffset.IWDG_KR, Stm32FRegisterValues.IWDG_KR_KEY_RELOAD);
             }
 
             // The offset is relative to the flash start. For example, slice 3 × 0x800 = 0x1800.
@@ -98,7 +98,7 @@ namespace AlgoStm32F0
 
             // A read-protected chip stops the range before any DMA transfer starts.
             var ret = _parms.AlgoSwdDesignStm32F.SWD_CompareMemSet(
-                FlashAddressOffset.FLASH_OBR, 0xFFFFFF00U, 0x02U, 1);
+                FlashAddressOffset.FLASH_OBR, Stm32FRegisterValues.FLASH_OBR_BLANK_VAL, Stm32FRegisterValues.FLASH_OBR_RDPRT1, 1);
             if (ret)
             {
                 throw new ViperExceptions.ViperException(AlgoFoundation.ErrorCodes.ChipIsReadProtected,
@@ -115,7 +115,7 @@ namespace AlgoStm32F0
         {
             if (_parms.IWDGon)
             {
-                _parms.AlgoSwdDesignStm32F.SWD_WriteMemSet(IwdgAddressOffset.IWDG_BASE + IwdgRegisterOffset.IWDG_KR, 0xAAAAU);  // IWDG_KeyReload )
+                _parms.AlgoSwdDesignStm32F.SWD_WriteMemSet(IwdgAddressOffset.IWDG_BASE + IwdgRegisterOffset.IWDG_KR, Stm32FRegisterValues.IWDG_KR_KEY_RELOAD);
             }
         }
 

@@ -7,6 +7,7 @@ using AlgoBase;
 using AlgoFoundation;
 using AlgoPhy;
 using ViperExceptions;
+using MbRegister = SwdDesignStm32F0.AlgoSwdDesignStm32F0.MbRegister;
 
 namespace AlgoStm32F0
 {
@@ -51,7 +52,7 @@ namespace AlgoStm32F0
             HandshakeWithMbCodeAtStartup();
 
             // Write made after the handshake and before the SWD connection is restarted.
-            _api.MBWriteMemory(0, 4);
+            _api.MBWriteMemory(0, MbRegister.MB_COMMAND_WORD);
 
             Thread.Sleep(10);
 
@@ -117,41 +118,41 @@ namespace AlgoStm32F0
         private void HandshakeWithMbCodeAtStartup()
         {
             // Handshake with MB-Code at Startup
-            _api.MBWriteMemory(0x20008, 0x14);
+            _api.MBWriteMemory(0x20008, MbRegister.MB_SPEED_PARAM);
 
             // This value is always overwritten by the first loop pass before it is compared.
-            uint mbBbmmReturnStart = _api.MBReadMemory(0x10);   // TxBbmm
+            uint mbBbmmReturnStart = _api.MBReadMemory(MbRegister.MB_DATA);   // TxBbmm
 
             // Up to 10 reads with no delay between them. Only the marker value ends the wait.
             for (int retry = 0; retry < 10; retry++)
             {
-                mbBbmmReturnStart = _api.MBReadMemory(0x00);
+                mbBbmmReturnStart = _api.MBReadMemory(MbRegister.MB_STATUS_WORD);
 
-                if (mbBbmmReturnStart == 0x120055AA)
+                if (mbBbmmReturnStart == MbRegister.HS_CODE1)
                 {
                     break;
                 }
             }
             // Re-checked after the loop, because leaving the loop does not by itself mean the
             // marker was seen.
-            if (mbBbmmReturnStart != 0x120055AA)
+            if (mbBbmmReturnStart != MbRegister.HS_CODE1)
             {
                 throw new ViperException(ErrorCodes.ERROR_MICROBLAZE_BOOT, " MB - ByteCode did not start up. ");
             }
 
             // Second handshake stage, which expects a different marker at the same address.
-            _api.MBWriteMemory(0x0000000F, 0x04);
+            _api.MBWriteMemory(0x0000000F, MbRegister.MB_COMMAND_WORD);
 
             for (int retry = 0; retry < 10; retry++)
             {
-                mbBbmmReturnStart = _api.MBReadMemory(0x00);
+                mbBbmmReturnStart = _api.MBReadMemory(MbRegister.MB_STATUS_WORD);
 
-                if (mbBbmmReturnStart == 0x6700AA55)
+                if (mbBbmmReturnStart == MbRegister.HS_CODE2)
                 {
                     break;
                 }
             }
-            if (mbBbmmReturnStart != 0x6700AA55)
+            if (mbBbmmReturnStart != MbRegister.HS_CODE2)
             {
                 throw new ViperException(ErrorCodes.ERROR_MICROBLAZE_BOOT, " MB - ByteCode did not react to first initial handshake. ");
             }

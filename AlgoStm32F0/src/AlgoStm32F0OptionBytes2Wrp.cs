@@ -499,8 +499,8 @@ namespace AlgoStm32F0
                 // that bit shows protection, the operation throws instead of reading data the chip
                 // would not return.
                 if (_params.AlgoSwdDesignStm32F.SWD_CompareMemSet(
-                        0x4002201C, 0xFFFFFF00,
-                        0x2, 0))
+                        Stm32FRegisters.FLASH_OBR, Stm32FRegisterValues.FLASH_OBR_BLANK_VAL,
+                        Stm32FRegisterValues.FLASH_OBR_RDPRT1, 0))
                 {
                     throw new ViperException(ErrorCodes.READ_PROTECTED,
                                              string.Format(" chip is READ protected !!! "));
@@ -628,8 +628,8 @@ namespace AlgoStm32F0
             {
                 Logger.Info("   DUT{0}  ****   SWD Read - 2WRP - Begin Range ****", _params.DutId);
                 if (_params.AlgoSwdDesignStm32F.SWD_CompareMemSet(
-                         0x4002201C, 0xFFFFFF00,
-                         0x2, 0))
+                         Stm32FRegisters.FLASH_OBR, Stm32FRegisterValues.FLASH_OBR_BLANK_VAL,
+                         Stm32FRegisterValues.FLASH_OBR_RDPRT1, 0))
                 {
                     // Before throwing, the code reads the first option word twice, after one dummy
                     // read, so the error message can show the value the chip returns while

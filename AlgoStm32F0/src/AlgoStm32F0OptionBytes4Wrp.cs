@@ -50,7 +50,7 @@ namespace AlgoStm32F0
             
             // RDP defaults to 0xAA, which is level 0 in the RdpLevel fields above. Each feature
             // spans 2 bytes: the value and its complement.
-            ReadProtection = new ImageSpecialFeatureInv((byte)0xAA, memoryMapOffset + 0x00000000, 2);
+            ReadProtection = new ImageSpecialFeatureInv(RdpLevel0, memoryMapOffset + 0x00000000, 2);
             // User, data and WRP default to 0xFF, the erased value.
             UserOptionByte = new ImageSpecialFeatureInv((byte)0xFF, memoryMapOffset + 0x00000002, 2);
             UserData0 = new ImageSpecialFeatureInv((byte)0xFF, memoryMapOffset + 0x00000004, 2);
@@ -434,7 +434,7 @@ namespace AlgoStm32F0
             public void BeginRange(IMemoryRegion region, long startSliceIndex)
             {
                 // Is it Locked (FLASH_OBR, RDPRT bit)
-                if (_params.AlgoSwdDesignStm32F.SWD_CompareMemSet(0x4002201C, 0xffffff00, 0x00000002, 0))
+                if (_params.AlgoSwdDesignStm32F.SWD_CompareMemSet(Stm32FRegisters.FLASH_OBR, Stm32FRegisterValues.FLASH_OBR_BLANK_VAL, Stm32FRegisterValues.FLASH_OBR_RDPRT1, 0))
                 {
                     throw new ViperException(ErrorCodes.ChipReadProtected, string.Format(" chip is READ protected !!! "));
                 }
@@ -452,7 +452,7 @@ namespace AlgoStm32F0
                 if (_params.IWDGon)
                 {
                     // reload the independent watchdog (IWDG_KR)
-                    _params.AlgoSwdDesignStm32F.SWD_WriteMemSet(0x40003000, 0xAAAA);
+                    _params.AlgoSwdDesignStm32F.SWD_WriteMemSet(Stm32FRegisters.IWDG_KR, Stm32FRegisterValues.IWDG_KR_KEY_RELOAD);
                 }
             }
 
@@ -554,7 +554,7 @@ namespace AlgoStm32F0
             public void BeginRange(IMemoryRegion region, long startSliceIndex)
             {
                 // Is it Locked (FLASH_OBR, RDPRT bit)
-                if (_params.AlgoSwdDesignStm32F.SWD_CompareMemSet(0x4002201C, 0xffffff00, 0x00000002, 0))
+                if (_params.AlgoSwdDesignStm32F.SWD_CompareMemSet(Stm32FRegisters.FLASH_OBR, Stm32FRegisterValues.FLASH_OBR_BLANK_VAL, Stm32FRegisterValues.FLASH_OBR_RDPRT1, 0))
                 {
                     uint apTar = 0;
                     _params.AlgoSwdDesignStm32F.SWD_Write32(SwdCommand.SWD_AP_TAR_WR, _params.OptionBytesStartAddress);
@@ -575,7 +575,7 @@ namespace AlgoStm32F0
                 if (_params.IWDGon)
                 {
                     // reload the independent watchdog (IWDG_KR)
-                    _params.AlgoSwdDesignStm32F.SWD_WriteMemSet(0x40003000, 0xAAAA);
+                    _params.AlgoSwdDesignStm32F.SWD_WriteMemSet(Stm32FRegisters.IWDG_KR, Stm32FRegisterValues.IWDG_KR_KEY_RELOAD);
                 }
             }
 
