@@ -191,7 +191,7 @@ namespace AlgoStm32F0
             flashOptions.Add("MaxSubRangeSize", "131072");
             // The flash is erased to 0xFF, and its slice size equals PageSize.
             // AlgoStm32F0BlankCheck relies on both facts.
-            Flash = new MemoryRegionV4("Flash", NumUserPages, PageSize, 0, (byte)0xff, PageSize, false, Stm32F0Parameters.FlashStartAddress, flashOptions);
+            Flash = new MemoryRegionV4("Flash", NumUserPages, PageSize, 0, 0xff, PageSize, false, Stm32F0Parameters.FlashStartAddress, flashOptions);
 
             // Flash is added first, so it is region 0. ConstructOperationQueue uses that index.
             this.MemoryRegions.Add(Flash);

@@ -90,7 +90,7 @@ namespace AlgoStm32F0
             uint data0 = 0;
 
             // Force a light reset of the target without exiting debug mode
-            ((VhdlMB3Api)this._api).SetPin("EX5", false);
+            this._api.SetPin("EX5", false);
             Thread.Sleep(1);
 
             // IWDGon is cleared first, so a value left from an earlier session cannot cause
@@ -106,7 +106,7 @@ namespace AlgoStm32F0
                 this._params.NvicBaseAddress + SwdAddressOffset.AIRCR_ADDR_OFFSET, SwdRegisterBits.AIRCR_SYSRESETREQ);
 
             Thread.Sleep(10);
-            ((VhdlMB3Api)this._api).SetPin("EX5", true);
+            this._api.SetPin("EX5", true);
             Thread.Sleep(1);
 
             // Check if in debug HALT mode

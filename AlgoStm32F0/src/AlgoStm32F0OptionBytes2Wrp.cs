@@ -478,7 +478,7 @@ namespace AlgoStm32F0
                 // Compares the whole 12-byte area against the slice. On a mismatch, an exception
                 // is thrown with the compare call's response text.
                 MbApiResponse response = _params.AlgoSwdDesignStm32F.SWD_VerifyBlock(
-                    SwdCommand.SWD_AP_DRW_RD, slice.Data, 0x0, (uint)length);
+                    SwdCommand.SWD_AP_DRW_RD, slice.Data, 0x0, length);
                 if (response.Fail)
                     throw new ViperException(ErrorCodes.VERIFY_FAILED, response.ResponseString);
 

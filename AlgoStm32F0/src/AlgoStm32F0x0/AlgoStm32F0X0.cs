@@ -24,7 +24,7 @@ namespace AlgoStm32F0.AlgoStm32F0x0
             Keywords = "STM32F0x0 Algo";
 
             IoVoltageLevels = VoltageLevels.V3_3;
-            DeviceId = (uint) 0x9814;
+            DeviceId = 0x9814;
             MemorySize = "32kByte";
             DeviceMenuName = "STM32F030C6T6";
             PartNamesString = "STM32F030C6T6,STM32F030C6T7";
@@ -242,9 +242,7 @@ Write protect option byte - 0x1FFF F80C
             var unique =
                 new Unique<string>(AlgoStm32F0Data.FormatUniqueId(UniqueOne, UniqueTwo, UniqueThree));
             var uid = new UniqueId<int, Unique<string>>(1, unique);
-            string val = JsonConvert.SerializeObject(uid);
-            // The Join gets a single string, so the result is just the JSON text as it is.
-            return String.Format(@"{0}", string.Join(Environment.NewLine, val));
+            return JsonConvert.SerializeObject(uid);
         }
 
         #endregion
