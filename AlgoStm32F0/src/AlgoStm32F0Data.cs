@@ -133,7 +133,7 @@ namespace AlgoStm32F0
             this._params.AlgoSwdDesignStm32F.SWD_WriteMemSet(0x40021024U, 0x01000000U);
 
             // If we got here, we can read the Device ID & Revision ID
-            this._params.AlgoSwdDesignStm32F.SWD_ReadMemSet(ref data0, Stm32FRegisters.STM32_DCBGP_BASE_MCU_ID, "DBGMCU_IDCODE_ADDR", false);
+            this._params.AlgoSwdDesignStm32F.SWD_ReadMemSet(ref data0, Stm32FRegisters.STM32_DBGMCU_BASE_MCU_ID, "DBGMCU_IDCODE_ADDR", false);
             this._params.AlgoSwdDesignStm32F.SWD_ReadMemSet(ref data0, FlashAddressOffset.DEV_FLASH_SIZE_IDR, "DEV_FLASH_SIZE_IDR", false);
             this._params.AlgoSwdDesignStm32F.SWD_ReadMemSet(ref data0, FlashAddressOffset.DEV_UNIQUE_IDR1, "DEV_UNIQUE_IDR 1", false);
             this._params.AlgoSwdDesignStm32F.SWD_ReadMemSet(ref data0, FlashAddressOffset.DEV_UNIQUE_IDR2, "DEV_UNIQUE_IDR 2", false);

@@ -49,7 +49,7 @@ namespace AlgoStm32F0
             // SWD_CompareMemSet is treated as returning true on mismatch, since every other call
             // here throws on true. A true result means the masked FLASH_OBR is not the blank
             // value, so read protection is active.
-            var isSwithedOffReadProt = _params.AlgoSwdDesignStm32F.SWD_CompareMemSet
+            var isReadProtected = _params.AlgoSwdDesignStm32F.SWD_CompareMemSet
                                             (Stm32FRegisters.FLASH_OBR,
                                              Stm32FRegisterValues.FLASH_OBR_BLANK_VAL,
                                              Stm32FRegisterValues.FLASH_OBR_RDPRT1,
@@ -57,7 +57,7 @@ namespace AlgoStm32F0
 
             // A true result means at least one masked write-protection bit differs from the blank
             // state.
-            var isSwitchedOfftWriteProt = _params.AlgoSwdDesignStm32F.SWD_CompareMemSet
+            var isWriteProtected = _params.AlgoSwdDesignStm32F.SWD_CompareMemSet
                                             (Stm32FRegisters.FLASH_WRPR,
                                              Stm32FRegisterValues.BLANKSTATE,
                                              Stm32FRegisterValues.FLASH_WRPR_MSK,
@@ -65,7 +65,7 @@ namespace AlgoStm32F0
 
             // The option-byte path runs if either protection is active. It ends with a reset and a
             // fresh SWD connection.
-            if (isSwithedOffReadProt || isSwitchedOfftWriteProt)
+            if (isReadProtected || isWriteProtected)
             {
                 // Register accesses below use 32-bit AP transfers. The option-byte write further
                 // down switches to 16-bit and back.
@@ -180,7 +180,7 @@ namespace AlgoStm32F0
 
             // Mass erase runs only when read protection was found inactive. If it was active, only
             // the option-byte path runs in this call.
-            if (!isSwithedOffReadProt)
+            if (!isReadProtected)
             {
                 // FLASH_CR is locked again after the restart, so it must be unlocked here too.
                 _params.AlgoSwdDesignStm32F.SWD_WriteMemSet(Stm32FRegisters.FLASH_KEYR, Stm32FRegisterValues.FLASH_KEY1);

@@ -82,37 +82,37 @@ namespace AlgoStm32F0
             }
 
             // A true result means a mismatch, so it is reported as a wrong ID.
-            var IDPresent =
-                _params.AlgoSwdDesignStm32F.SWD_CompareMemSet(Stm32FRegisters.STM32_DCBGP_BASE_MCU_ID, mcuId, mask, 1);
+            var isWrongId =
+                _params.AlgoSwdDesignStm32F.SWD_CompareMemSet(Stm32FRegisters.STM32_DBGMCU_BASE_MCU_ID, mcuId, mask, 1);
 
-            if (IDPresent)
+            if (isWrongId)
             {
                 throw new ViperException(
                     ErrorCodes.ERROR_DEVICE_WRONG_ID, $"{deviceErrorInfo} 0x{mcuId:X8}");
             }
 
             // Only the low 16 bits of the flash-size register are compared against McuFlashSize.
-            var setFlsIdPresent =
+            var isWrongFlashSize =
                 _params.AlgoSwdDesignStm32F.SWD_CompareMemSet(Stm32FRegisters.STM_F0_FLASHSIZE_BASE, _params.McuFlashSize, 0xFFFF, 1);
 
-            if (setFlsIdPresent)
+            if (isWrongFlashSize)
             {
                 throw new ViperException(
                     ErrorCodes.ERROR_DEVICE_WRONG_ID, $@" MCUID Error Expected 0x{_params.McuFlashSize:X8}");
             }
 
             // Read back
-            uint revData = 0;
-            // revData is reused. Each read overwrites it before it is stored into Ref.
+            uint uniqueIdWord = 0;
+            // uniqueIdWord is reused. Each read overwrites it before it is stored into Ref.
             _params.AlgoSwdDesignStm32F.SWD_ReadMemSet(
-                ref revData, Stm32FRegisters.STM32_F0_DEV_UNIQUE_IDR_1, "DEV_UNIQUE_IDR 1");
-            _swdStm32F0Data.Ref.UniqueOne = revData;
+                ref uniqueIdWord, Stm32FRegisters.STM32_F0_DEV_UNIQUE_IDR_1, "DEV_UNIQUE_IDR 1");
+            _swdStm32F0Data.Ref.UniqueOne = uniqueIdWord;
             _params.AlgoSwdDesignStm32F.SWD_ReadMemSet(
-                ref revData, Stm32FRegisters.STM32_F0_DEV_UNIQUE_IDR_2, "DEV_UNIQUE_IDR 2");
-            _swdStm32F0Data.Ref.UniqueTwo = revData;
+                ref uniqueIdWord, Stm32FRegisters.STM32_F0_DEV_UNIQUE_IDR_2, "DEV_UNIQUE_IDR 2");
+            _swdStm32F0Data.Ref.UniqueTwo = uniqueIdWord;
             _params.AlgoSwdDesignStm32F.SWD_ReadMemSet(
-                ref revData, Stm32FRegisters.STM32_F0_DEV_UNIQUE_IDR_3, "DEV_UNIQUE_IDR 3");
-            _swdStm32F0Data.Ref.UniqueThree = revData;
+                ref uniqueIdWord, Stm32FRegisters.STM32_F0_DEV_UNIQUE_IDR_3, "DEV_UNIQUE_IDR 3");
+            _swdStm32F0Data.Ref.UniqueThree = uniqueIdWord;
         }
 
         private void HandshakeWithMbCodeAtStartup()
@@ -121,21 +121,21 @@ namespace AlgoStm32F0
             _api.MBWriteMemory(0x20008, MbRegister.MB_SPEED_PARAM);
 
             // This value is always overwritten by the first loop pass before it is compared.
-            uint mbBbmmReturnStart = _api.MBReadMemory(MbRegister.MB_DATA);   // TxBbmm
+            uint mbStatus = _api.MBReadMemory(MbRegister.MB_DATA);
 
             // Up to 10 reads with no delay between them. Only the marker value ends the wait.
             for (int retry = 0; retry < 10; retry++)
             {
-                mbBbmmReturnStart = _api.MBReadMemory(MbRegister.MB_STATUS_WORD);
+                mbStatus = _api.MBReadMemory(MbRegister.MB_STATUS_WORD);
 
-                if (mbBbmmReturnStart == MbRegister.HS_CODE1)
+                if (mbStatus == MbRegister.HS_CODE1)
                 {
                     break;
                 }
             }
             // Re-checked after the loop, because leaving the loop does not by itself mean the
             // marker was seen.
-            if (mbBbmmReturnStart != MbRegister.HS_CODE1)
+            if (mbStatus != MbRegister.HS_CODE1)
             {
                 throw new ViperException(ErrorCodes.ERROR_MICROBLAZE_BOOT, " MB - ByteCode did not start up. ");
             }
@@ -145,14 +145,14 @@ namespace AlgoStm32F0
 
             for (int retry = 0; retry < 10; retry++)
             {
-                mbBbmmReturnStart = _api.MBReadMemory(MbRegister.MB_STATUS_WORD);
+                mbStatus = _api.MBReadMemory(MbRegister.MB_STATUS_WORD);
 
-                if (mbBbmmReturnStart == MbRegister.HS_CODE2)
+                if (mbStatus == MbRegister.HS_CODE2)
                 {
                     break;
                 }
             }
-            if (mbBbmmReturnStart != MbRegister.HS_CODE2)
+            if (mbStatus != MbRegister.HS_CODE2)
             {
                 throw new ViperException(ErrorCodes.ERROR_MICROBLAZE_BOOT, " MB - ByteCode did not react to first initial handshake. ");
             }

@@ -17,7 +17,7 @@ namespace AlgoStm32F0
     {
         #region -  FEATURES  -
         protected static long OptionByteLength;
-        protected static readonly DAIOLogger LoggerTest = DAIOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
         /// <summary>
         /// The RDP codes follow the Read Protection help text: 0xAA is level 0, 0xCC is level 2,
         /// and any other value counts as level 1.
@@ -135,14 +135,14 @@ namespace AlgoStm32F0
 
         public bool Validate(ref Collection<DriverValidationError> errors)
         {
-            LoggerTest.Info( " Do Validate AlgoStm32F0OptionBytes2Wrp: ReadProtection: 0x{0:X2} ",ReadProtection);
+            Logger.Info( " Do Validate AlgoStm32F0OptionBytes2Wrp: ReadProtection: 0x{0:X2} ",ReadProtection);
             // A mask of 0 turns the reserved-bit check off. When the mask is set, every bit in it
             // must also be set in the user option byte, e.g. mask 0x07 with value 0xFB passes and
             // with value 0xF8 fails.
             if (_userOptionByteReservedBitMask > 0)
             {
                 var uob = (byte)UserOptionByte.Value;
-                LoggerTest.Info(" Validate 2WRP - User Option Byte: UserOptionByte: 0x{0:X2} ", UserOptionByte);
+                Logger.Info(" Validate 2WRP - User Option Byte: UserOptionByte: 0x{0:X2} ", UserOptionByte);
                 if ((uob & _userOptionByteReservedBitMask) != _userOptionByteReservedBitMask)
                 {
                     errors.Add(new DriverValidationError(1, "Reserved bits in User Option Byte are not set to '1'. "));

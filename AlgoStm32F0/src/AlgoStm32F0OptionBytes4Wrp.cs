@@ -19,7 +19,7 @@ namespace AlgoStm32F0
     /// </summary>
     public class AlgoStm32F0OptionBytes4Wrp : MemoryRegionV4, IRegionValidation
     {
-        protected static readonly DAIOLogger LoggerTest = DAIOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
         protected static byte RdpLevel0 = 0xAA;
         protected static byte RdpLevel1 = 0x00;
         protected static byte RdpLevel2 = 0xCC;
@@ -110,14 +110,14 @@ namespace AlgoStm32F0
         /// </summary>
         public bool Validate(ref System.Collections.ObjectModel.Collection<DriverValidationError> errors)
         {
-            LoggerTest.Info(" Validate 4WRP - BeginWrite: ReadProtection: 0x{0:X2} ", ReadProtection);
+            Logger.Info(" Validate 4WRP - BeginWrite: ReadProtection: 0x{0:X2} ", ReadProtection);
 
             if (_userOptionByteReservedBitMask != 0)
             {
                 // Only the low byte is checked. The complement byte is not tested here.
                 var userOptBytes = (byte)UserOptionByte.Value;
 
-                LoggerTest.Info(" Validate 2WRP - User Option Byte: UserOptionByte: 0x{0:X2} ", UserOptionByte);
+                Logger.Info(" Validate 2WRP - User Option Byte: UserOptionByte: 0x{0:X2} ", UserOptionByte);
                 if ((userOptBytes & _userOptionByteReservedBitMask) != _userOptionByteReservedBitMask)
                 {
                     errors.Add(new DriverValidationError(1,
@@ -173,13 +173,13 @@ namespace AlgoStm32F0
             /// </summary>
             public void EndWrite(IMultiSlice slice)
             {
-                var strArray = new System.Text.StringBuilder();
+                var output = new System.Text.StringBuilder();
                 uint opt;
                 // Builds a hex dump of the slice for diagnostics. It reads slice.Data[0..15], so
                 // the slice must hold at least OptionByteLength bytes.
                 for (var i = 0; i < OptionByteLength; i++)
                 {
-                    strArray.Append(string.Format("{0:X2} ", slice.Data[i]));
+                    output.Append(string.Format("{0:X2} ", slice.Data[i]));
                 }
                 uint apTar = 0;
 
@@ -190,11 +190,11 @@ namespace AlgoStm32F0
                 _params.AlgoSwdDesignStm32F.SWD_Read32(SwdCommand.SWD_AP_DRW_RD, ref apTar, false);
                 // Compares the whole 16-byte area with the requested image before anything is
                 // erased. An exact match avoids an erase-and-program cycle.
-                var respose = _params.AlgoSwdDesignStm32F.SWD_VerifyBlock(SwdCommand.SWD_AP_DRW_RD, slice.Data, 0, (uint)OptionByteLength);
+                var response = _params.AlgoSwdDesignStm32F.SWD_VerifyBlock(SwdCommand.SWD_AP_DRW_RD, slice.Data, 0, (uint)OptionByteLength);
                 // Restores 32-bit transfers before the early return, so the access port is left in
                 // the same mode on both paths.
                 _params.AlgoSwdDesignStm32F.SWD_Write32(SwdCommand.SWD_AP_CSW_WR, (_params.ApCswInitValue|SwdRegisterBits.SWD_AP_CSW_32BIT));             //set as 32 bit transfer
-                if (!respose.Fail)
+                if (!response.Fail)
                 {
                     Console.WriteLine("   DUT{0} - Option Bytes are already a match - skip programming", _params.DutId);
                     return;
@@ -415,15 +415,15 @@ namespace AlgoStm32F0
                 _params.AlgoSwdDesignStm32F.SWD_Write32(SwdCommand.SWD_AP_TAR_WR, _params.OptionBytesStartAddress);
                 _params.AlgoSwdDesignStm32F.SWD_Read32(SwdCommand.SWD_AP_DRW_RD, ref apTar, false);
                 uint blockLen = (uint) OptionByteLength;
-                var respose = _params.AlgoSwdDesignStm32F.SWD_VerifyBlock(SwdCommand.SWD_AP_DRW_RD, slice.Data, 0, blockLen);
+                var response = _params.AlgoSwdDesignStm32F.SWD_VerifyBlock(SwdCommand.SWD_AP_DRW_RD, slice.Data, 0, blockLen);
 
                 // The CSW is reset to plain 32-bit, which removes the auto-increment set in
                 // BeginRange, before the result is checked.
                 _params.AlgoSwdDesignStm32F.SWD_Write32(SwdCommand.SWD_AP_CSW_WR, (_params.ApCswInitValue|SwdRegisterBits.SWD_AP_CSW_32BIT));             //set as 32 bit transfer
 
-                if (respose.Fail)
+                if (response.Fail)
                 {
-                    throw new ViperException(ErrorCodes.OptionByteVerifyError, respose.ResponseString);
+                    throw new ViperException(ErrorCodes.OptionByteVerifyError, response.ResponseString);
                 }
             }
 

@@ -11,7 +11,7 @@ namespace AlgoStm32F0
         public const uint FLASH_CR = 0x40022010;
         public const uint FLASH_OBR = 0x4002201C;
         public const uint FLASH_WRPR = 0x40022020;
-        public const uint STM32_DCBGP_BASE_MCU_ID = 0x40015800;
+        public const uint STM32_DBGMCU_BASE_MCU_ID = 0x40015800;
         public const uint STM_F0_FLASHSIZE_BASE = 0x1FFFF7CC;
         public const uint STM32_F0_DEV_UNIQUE_IDR_1 = 0x1FFFF7AC;
         public const uint STM32_F0_DEV_UNIQUE_IDR_2 = 0x1FFFF7B0;

@@ -262,23 +262,23 @@ Write protect option byte - 0x1FFF F80C
                 queue.Enqueue(new DriverOperation(DriverOperationType.PreRegionalOp, PreRegionOperations[0]));
 
                 //Initialize queue
-                int bceDirEnum = Convert.ToInt32(JobBceProcessEnum);
+                int jobBceProcessEnum = Convert.ToInt32(JobBceProcessEnum);
                 // The blank-check, erase, blank-check mode checks the flash once before the erase.
-                if (bceDirEnum == (int) JobBceProcessEraseBlankCheck.BlankCheckEraseBlankCheck)
+                if (jobBceProcessEnum == (int) JobBceProcessEraseBlankCheck.BlankCheckEraseBlankCheck)
                     queue.Enqueue(new DriverOperation(DriverOperationType.BlankCheckOp,
                         regionIds: new[] {RegionMappings.FlashRegion}));
                 // The erase is queued before the other blank check, so the combined modes blank
                 // check the flash after it has been erased.
-                if (bceDirEnum == (int) JobBceProcessEraseBlankCheck.BlankCheckEraseBlankCheck ||
-                    bceDirEnum == (int) JobBceProcessEraseBlankCheck.EraseBlankCheck ||
-                    bceDirEnum == (int) JobBceProcessEraseBlankCheck.EraseOnly)
+                if (jobBceProcessEnum == (int) JobBceProcessEraseBlankCheck.BlankCheckEraseBlankCheck ||
+                    jobBceProcessEnum == (int) JobBceProcessEraseBlankCheck.EraseBlankCheck ||
+                    jobBceProcessEnum == (int) JobBceProcessEraseBlankCheck.EraseOnly)
                     queue.Enqueue(new DriverOperation(DriverOperationType.EraseOp, EraseOperation));
 
                 // Blank check covers only the flash region; the option bytes are never blank
                 // checked.
-                if (bceDirEnum == (int) JobBceProcessEraseBlankCheck.BlankCheckEraseBlankCheck ||
-                    bceDirEnum == (int) JobBceProcessEraseBlankCheck.EraseBlankCheck ||
-                    bceDirEnum == (int) JobBceProcessEraseBlankCheck.BlankCheckOnly)
+                if (jobBceProcessEnum == (int) JobBceProcessEraseBlankCheck.BlankCheckEraseBlankCheck ||
+                    jobBceProcessEnum == (int) JobBceProcessEraseBlankCheck.EraseBlankCheck ||
+                    jobBceProcessEnum == (int) JobBceProcessEraseBlankCheck.BlankCheckOnly)
                     queue.Enqueue(new DriverOperation(DriverOperationType.BlankCheckOp,
                         regionIds: new[] {RegionMappings.FlashRegion}));
 
