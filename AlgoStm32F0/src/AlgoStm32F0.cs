@@ -31,8 +31,8 @@ namespace AlgoStm32F0
             this.AlgoTypeVersion = 0x01;
             this.Version = 0x01;
             this.AlgoFlavor = 0x00;
-            // Keep DeviceId, Version, AlgoTypeVersion and AlgoFlavor set before line 43, because
-            // CalculateDriverId reads all four.
+            // Keep DeviceId, Version, AlgoTypeVersion and AlgoFlavor set before DriverId below,
+            // because CalculateDriverId reads all four.
             this.DeviceId = 0x8F51;                                                  // F071  (0x448 )
             this.MemorySize = "128kByte";
             this.DeviceMenuName = "STM32F078CBT6";
